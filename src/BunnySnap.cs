@@ -143,9 +143,9 @@ namespace BunnySnap
         public string SaveToLibrary(Image image)
         {
             Directory.CreateDirectory(SaveFolder);
-            // Names only go to the second, so two saves within the same second use the same file
-            // name.
-            string file = Path.Combine(SaveFolder, "兔截_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + ".png");
+            // Milliseconds in the name keep two saves within the same second from overwriting each
+            // other.
+            string file = Path.Combine(SaveFolder, "兔截_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff", CultureInfo.InvariantCulture) + ".png");
             image.Save(file, ImageFormat.Png);
             return file;
         }
@@ -206,6 +206,16 @@ namespace BunnySnap
                 callback();
             base.WndProc(ref m);
         }
+    }
+
+    internal enum AnnotationKind
+    {
+        Rectangle,
+        Ellipse,
+        Arrow,
+        Pen,
+        Text,
+        Mosaic
     }
 
     internal sealed class Annotation
