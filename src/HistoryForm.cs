@@ -31,7 +31,7 @@ namespace BunnySnap
             menu.Items.Add("复制", null, delegate
             {
                 if (list.SelectedItems.Count == 0) return;
-                using (Bitmap image = ReadImage((string)list.SelectedItems[0].Tag)) Clipboard.SetImage(image);
+                Clipboard.SetImage(ReadImage((string)list.SelectedItems[0].Tag));
             });
             list.ContextMenuStrip = menu;
             Controls.Add(list);

@@ -38,7 +38,7 @@ namespace BunnySnap
             ClientSize = bitmap.Size;
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Font = new Font("Microsoft YaHei UI", 9f);
-            menu.Items.Add("复制", null, delegate { Clipboard.SetImage(shown); });
+            menu.Items.Add("复制", null, delegate { Clipboard.SetImage(new Bitmap(shown)); });
             menu.Items.Add("保存", null, delegate
             {
                 context.ShowTrayMessage("兔截", "已保存到 " + context.Settings.SaveToLibrary(shown), ToolTipIcon.Info);
