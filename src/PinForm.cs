@@ -104,6 +104,8 @@ namespace BunnySnap
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
+            // A click takes the keyboard, which Mono without a window manager does not give.
+            Focus();
             if (e.Button != MouseButtons.Left) return;
             downPoint = e.Location;
             if (IconBounds.Contains(e.Location))

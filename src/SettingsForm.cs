@@ -50,6 +50,8 @@ namespace BunnySnap
             folderBox.Width = 300;
             Button browse = new Button();
             browse.Text = "浏览";
+            // Buttons are sized to their text, which Mono does not draw at all where it does not fit.
+            browse.AutoSize = true;
             browse.Click += delegate
             {
                 using (FolderBrowserDialog dialog = new FolderBrowserDialog())
@@ -86,9 +88,11 @@ namespace BunnySnap
 
             Button ok = new Button();
             ok.Text = "确定";
+            ok.AutoSize = true;
             ok.Click += delegate { Apply(); };
             Button cancel = new Button();
             cancel.Text = "取消";
+            cancel.AutoSize = true;
             cancel.Click += delegate { Close(); };
             AcceptButton = ok;
             CancelButton = cancel;
