@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -26,9 +25,6 @@ namespace BunnySnap
             Text = "兔截 · 设置";
             Font = new Font("Microsoft YaHei UI", 9f);
             FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            StartPosition = FormStartPosition.CenterScreen;
             AutoSize = true;
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
             FlowLayoutPanel panel = new FlowLayoutPanel();
@@ -39,10 +35,7 @@ namespace BunnySnap
             bool[] values = { settings.StartWithWindows, settings.ShowTips, settings.ShowFloatingLauncher, settings.AutoCopy };
             for (int i = 0; i < options.Length; i++)
             {
-                options[i] = new CheckBox();
-                options[i].Text = OptionNames[i];
-                options[i].Checked = values[i];
-                options[i].AutoSize = true;
+                options[i] = NewCheckBox(OptionNames[i], values[i]);
                 panel.Controls.Add(options[i]);
             }
 
@@ -65,17 +58,13 @@ namespace BunnySnap
             keyBox.DropDownStyle = ComboBoxStyle.DropDownList;
             keyBox.Width = 80;
             for (Keys key = Keys.A; key <= Keys.Z; key++) keyBox.Items.Add(key);
-            for (Keys key = Keys.D0; key <= Keys.D9; key++) keyBox.Items.Add(key);
             for (Keys key = Keys.F1; key <= Keys.F12; key++) keyBox.Items.Add(key);
             if (!keyBox.Items.Contains(settings.HotKey)) keyBox.Items.Add(settings.HotKey);
             keyBox.SelectedItem = settings.HotKey;
             FlowLayoutPanel hotKeyRow = Row(NewLabel("截图快捷键"));
             for (int i = 0; i < modifiers.Length; i++)
             {
-                modifiers[i] = new CheckBox();
-                modifiers[i].Text = ModifierNames[i];
-                modifiers[i].Checked = (settings.HotKeyModifiers & ModifierValues[i]) != 0;
-                modifiers[i].AutoSize = true;
+                modifiers[i] = NewCheckBox(ModifierNames[i], (settings.HotKeyModifiers & ModifierValues[i]) != 0);
                 hotKeyRow.Controls.Add(modifiers[i]);
             }
             hotKeyRow.Controls.Add(keyBox);
@@ -83,7 +72,7 @@ namespace BunnySnap
 
             limitBox.Minimum = 10;
             limitBox.Maximum = 200;
-            limitBox.Value = Math.Max(10, Math.Min(200, settings.HistoryLimit));
+            limitBox.Value = settings.HistoryLimit;
             panel.Controls.Add(Row(NewLabel("历史记录保留张数"), limitBox));
 
             Button ok = new Button();
@@ -107,6 +96,15 @@ namespace BunnySnap
             label.AutoSize = true;
             label.Margin = new Padding(3, 7, 3, 3);
             return label;
+        }
+
+        private static CheckBox NewCheckBox(string text, bool isChecked)
+        {
+            CheckBox box = new CheckBox();
+            box.Text = text;
+            box.Checked = isChecked;
+            box.AutoSize = true;
+            return box;
         }
 
         private static FlowLayoutPanel Row(params Control[] controls)
