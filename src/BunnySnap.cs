@@ -150,15 +150,25 @@ namespace BunnySnap
             return file;
         }
 
+        /// <summary>
+        /// The history's PNGs, newest first by creation time, as the trim and the history window
+        /// order them.
+        /// </summary>
+        internal static FileInfo[] HistoryFiles()
+        {
+            DirectoryInfo directory = new DirectoryInfo(HistoryFolder);
+            FileInfo[] files = directory.GetFiles("*.png");
+            Array.Sort(files, delegate(FileInfo a, FileInfo b) { return b.CreationTimeUtc.CompareTo(a.CreationTimeUtc); });
+            return files;
+        }
+
         private void TrimHistory()
         {
             try
             {
-                DirectoryInfo directory = new DirectoryInfo(HistoryFolder);
-                FileInfo[] files = directory.GetFiles("*.png");
                 // Newest first by creation time, so everything past HistoryLimit, the oldest, is
                 // deleted.
-                Array.Sort(files, delegate(FileInfo a, FileInfo b) { return b.CreationTimeUtc.CompareTo(a.CreationTimeUtc); });
+                FileInfo[] files = HistoryFiles();
                 for (int i = HistoryLimit; i < files.Length; i++) files[i].Delete();
             }
             catch { }

@@ -36,10 +36,7 @@ namespace BunnySnap
             list.ContextMenuStrip = menu;
             Controls.Add(list);
 
-            FileInfo[] files = new DirectoryInfo(AppSettings.HistoryFolder).GetFiles("*.png");
-            // Newest first by creation time, the order in which AppSettings trims the history.
-            Array.Sort(files, delegate(FileInfo a, FileInfo b) { return b.CreationTimeUtc.CompareTo(a.CreationTimeUtc); });
-            foreach (FileInfo file in files)
+            foreach (FileInfo file in AppSettings.HistoryFiles())
             {
                 using (Bitmap image = ReadImage(file.FullName)) thumbnails.Images.Add(Thumbnail(image));
                 ListViewItem item = list.Items.Add(file.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss"), thumbnails.Images.Count - 1);
