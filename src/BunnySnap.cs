@@ -293,10 +293,7 @@ namespace BunnySnap
         {
             if (string.IsNullOrEmpty(text)) return SizeF.Empty;
             using (GraphicsPath path = CreateTextOutline(text, fontName, fontSize, bold, Point.Empty))
-            {
-                RectangleF bounds = path.GetBounds();
-                return bounds.Size;
-            }
+                return path.GetBounds().Size;
         }
 
         private static GraphicsPath CreateTextOutline(string text, string fontName, float fontSize, bool bold, Point origin)
@@ -647,8 +644,7 @@ namespace BunnySnap
             if (floatingLauncher != null && !floatingLauncher.IsDisposed) floatingLauncher.Close();
             // Pins are copied first because closing one removes it from the list through its
             // FormClosed handler.
-            PinForm[] openPins = pins.ToArray();
-            foreach (PinForm pin in openPins) if (!pin.IsDisposed) pin.Close();
+            foreach (PinForm pin in pins.ToArray()) if (!pin.IsDisposed) pin.Close();
             tray.Visible = false;
             ExitThread();
         }
